@@ -200,8 +200,8 @@ namespace TsRemux
                 this.btnJoiner.Enabled = true;
                 str = this.clistBoxNewFiles.Items[0].ToString();
                 // The default output folder is the directory of the first item in the list, which
-                // is everything before its last backslash.
-                this.txtOutputFolderPath.Text = str.Remove(str.LastIndexOf('\\'));
+                // is everything before its last directory separator.
+                this.txtOutputFolderPath.Text = str.Remove(str.LastIndexOf(Path.DirectorySeparatorChar));
             }
         }
 
