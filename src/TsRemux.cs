@@ -204,13 +204,13 @@ namespace TsRemux
                     int i = pos + 2;
                     long pcr = ((long) packet[i] << 25) | ((long) packet[i + 1] << 17) | ((long) packet[i + 2] << 9) | ((long) packet[i + 3] << 1) | ((long) packet[i + 4] >> 7);
                     long written = (pcr + this.pcrOffset) & TimestampMask;
-                    if (this.lastPcr >= 0 && ((written - this.lastPcr) & TimestampMask) > MaxPcrStep)
-                    {
-                        written = (this.lastPcr + this.pcrInterval) & TimestampMask;
-                        this.pcrOffset = (written - pcr) & TimestampMask;
-                    }
                     if (this.lastPcr >= 0)
                     {
+                        if (((written - this.lastPcr) & TimestampMask) > MaxPcrStep)
+                        {
+                            written = (this.lastPcr + this.pcrInterval) & TimestampMask;
+                            this.pcrOffset = (written - pcr) & TimestampMask;
+                        }
                         this.pcrInterval = (written - this.lastPcr) & TimestampMask;
                     }
                     this.lastPcr = written;
