@@ -236,8 +236,8 @@ namespace TsRemux
                 // current file time is appended so an earlier result is not overwritten.
                 str1 = str1 + DateTime.Now.ToFileTime().ToString();
             }
-            // The output takes the extension of the first selected file, from its last '.' onward.
-            str1 = str1 + filesPath[0].Substring(filesPath[0].LastIndexOf('.'));
+            // The output takes the extension of the first selected file's name, or none if it has none.
+            str1 = str1 + Path.GetExtension(filesPath[0]);
             for (int num = 0; num < filesPath.Length; num++)
             {
                 if (!string.IsNullOrEmpty(filesPath[num]))
@@ -274,8 +274,8 @@ namespace TsRemux
                 {
                     Directory.CreateDirectory(outputPath);
                 }
-                // A seconds value of 0 waits with no time limit for cmd to exit. The copy's output
-                // is not inspected, so success here only means cmd ran and exited.
+                // A seconds value of 0 waits with no time limit for cmd to exit. A nonzero exit code
+                // from the copy is thrown as a failure.
                 ExecuteDosCommand(text2, 0);
                 return true;
             }
@@ -333,6 +333,8 @@ namespace TsRemux
                 {
                     if (process.Start())
                     {
+                        // The output is read before the wait, so a full output pipe cannot block cmd.
+                        standardOutput = process.StandardOutput.ReadToEnd();
                         // When seconds is nonzero, it is passed to WaitForExit as milliseconds.
                         if (seconds == 0)
                         {
@@ -342,7 +344,10 @@ namespace TsRemux
                         {
                             process.WaitForExit(seconds);
                         }
-                        standardOutput = process.StandardOutput.ReadToEnd();
+                        if (process.ExitCode != 0)
+                        {
+                            throw new Exception("返回码 " + process.ExitCode + " " + standardOutput);
+                        }
                     }
                 }
                 catch (Exception exception)

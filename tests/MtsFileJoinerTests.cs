@@ -46,7 +46,7 @@ namespace TsRemux.Tests
         }
 
         [Fact]
-        public void MissingFilesOrFolderAreReported()
+        public void MissingFilesOrFolderAndAFailedCopyAreReported()
         {
             string message;
             Assert.False(FileJoinner(null, "out", out message));
@@ -55,6 +55,10 @@ namespace TsRemux.Tests
             Assert.Equal("没有指定合并文件", message);
             Assert.False(FileJoinner(new[] { "a.mts" }, "", out message));
             Assert.Equal("没有指定输出目录", message);
+
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Assert.False(FileJoinner(new[] { Path.Combine(dir, "missing.mts") }, dir, out message));
+            Assert.StartsWith("执行文件合并Dos命令失败：", message);
         }
     }
 }
