@@ -186,28 +186,28 @@ namespace TsRemux
 
         private void btnAddFile_Click(object sender, EventArgs e)
         {
-            string str;
+            string firstFile;
             this.openFileDialog1.Filter = "MTS格式文件(*.mts)|*.mts|M2TS格式文件(*.m2ts)|*.m2ts|所有文件(*.*)|*.*";
             this.openFileDialog1.Title = "选择要合并的文件";
             this.openFileDialog1.CheckFileExists = true;
             this.openFileDialog1.FileName = "";
             if (this.openFileDialog1.ShowDialog() == DialogResult.OK)
             {
-                foreach (string str2 in this.openFileDialog1.FileNames)
+                foreach (string fileName in this.openFileDialog1.FileNames)
                 {
-                    this.clistBoxNewFiles.Items.Add(str2, true);
+                    this.clistBoxNewFiles.Items.Add(fileName, true);
                 }
                 this.btnJoiner.Enabled = true;
-                str = this.clistBoxNewFiles.Items[0].ToString();
+                firstFile = this.clistBoxNewFiles.Items[0].ToString();
                 // The default output folder is the directory of the first item in the list, which
                 // is everything before its last directory separator.
-                this.txtOutputFolderPath.Text = str.Remove(str.LastIndexOf(Path.DirectorySeparatorChar));
+                this.txtOutputFolderPath.Text = firstFile.Remove(firstFile.LastIndexOf(Path.DirectorySeparatorChar));
             }
         }
 
         private bool FileJoinner(string[] filesPath, string outputPath, out string message)
         {
-            string text2 = "";
+            string command = "";
             message = "";
             // A null or empty list and a missing output folder are reported through message, not
             // thrown.
@@ -221,51 +221,51 @@ namespace TsRemux
                 message = "没有指定输出目录";
                 return false;
             }
-            string str1 = outputPath;
-            if (str1.EndsWith(@"\"))
+            string outputFile = outputPath;
+            if (outputFile.EndsWith(@"\"))
             {
-                str1 = str1 + "MTS合并视频文件";
+                outputFile = outputFile + "MTS合并视频文件";
             }
             else
             {
-                str1 = str1 + @"\MTS合并视频文件";
+                outputFile = outputFile + @"\MTS合并视频文件";
             }
-            if (File.Exists(str1 + ".mts") || File.Exists(str1 + ".m2ts"))
+            if (File.Exists(outputFile + ".mts") || File.Exists(outputFile + ".m2ts"))
             {
                 // If a joined file with the base name already exists in either extension, the
                 // current file time is appended so an earlier result is not overwritten.
-                str1 = str1 + DateTime.Now.ToFileTime().ToString();
+                outputFile = outputFile + DateTime.Now.ToFileTime().ToString();
             }
             // The output takes the extension of the first selected file's name, or none if it has none.
-            str1 = str1 + Path.GetExtension(filesPath[0]);
-            for (int num = 0; num < filesPath.Length; num++)
+            outputFile = outputFile + Path.GetExtension(filesPath[0]);
+            for (int i = 0; i < filesPath.Length; i++)
             {
-                if (!string.IsNullOrEmpty(filesPath[num]))
+                if (!string.IsNullOrEmpty(filesPath[i]))
                 {
                     // Each path is quoted and followed by '+', so copy/b concatenates the files in
                     // list order, e.g. "a.mts"+"b.mts"+.
-                    text2 = text2 + "\"" + filesPath[num] + "\"+";
+                    command = command + "\"" + filesPath[i] + "\"+";
                 }
             }
             // Drops the trailing '+' and then appends the destination, giving
             // "a.mts"+"b.mts"="out.mts".
-            text2 = text2.Substring(0, text2.Length - 1);
-            text2 = text2 + string.Format("=\"{0}\"", str1);
+            command = command.Substring(0, command.Length - 1);
+            command = command + string.Format("=\"{0}\"", outputFile);
             // This check covers the whole command, including the output path. A space anywhere in
             // a source or destination path cancels the join.
-            if (text2.Contains(" "))
+            if (command.Contains(" "))
             {
                 MessageBox.Show("添加的文件或者文件路径有系统cmd命令不支持的字符（比如空格、中文字符等），采用简单字母或数字重命名后再进行操作。");
                 return false;
             }
             // 0x1fa4 is 8100 characters. This keeps the command, plus the "copy/b " prefix and "/C
             // ", under cmd.exe's 8191-character command-line limit.
-            if (text2.Length > 0x1fa4)
+            if (command.Length > 0x1fa4)
             {
                 MessageBox.Show("添加的文件过多。可以将所有文件统一放在一个简短命名的目录里边，然后放到分区根目录下重试。");
                 return false;
             }
-            text2 = "copy/b " + text2;
+            command = "copy/b " + command;
             try
             {
                 // The folder is created just before the copy, because copy/b does not create
@@ -276,19 +276,19 @@ namespace TsRemux
                 }
                 // A seconds value of 0 waits with no time limit for cmd to exit. A nonzero exit code
                 // from the copy is thrown as a failure.
-                ExecuteDosCommand(text2, 0);
+                ExecuteDosCommand(command, 0);
                 return true;
             }
-            catch (Exception exception1)
+            catch (Exception exception)
             {
-                message = exception1.Message;
+                message = exception.Message;
             }
             return false;
         }
 
         private void btnJoiner_Click(object sender, EventArgs e)
         {
-            string str;
+            string message;
             string outputPath = this.txtOutputFolderPath.Text;
             string[] filesPath = null;
             if (this.clistBoxNewFiles.CheckedItems.Count > 0)
@@ -302,14 +302,14 @@ namespace TsRemux
                 }
             }
             MessageBox.Show("如果添加文件过多，合并可能需要比较多的时间，请耐心等候。");
-            if (this.FileJoinner(filesPath, outputPath, out str))
+            if (this.FileJoinner(filesPath, outputPath, out message))
             {
                 MessageBox.Show("合并完成！可继续启动“纠正时间码”功能处理合并后的视频。");
                 this.btnRunTsRemux.Enabled = true;
             }
             else
             {
-                MessageBox.Show("合并失败：" + str);
+                MessageBox.Show("合并失败：" + message);
             }
         }
 

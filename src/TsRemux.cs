@@ -115,14 +115,14 @@ namespace TsRemux
 
         private void btnRemux_Click(object sender, EventArgs e)
         {
-            string str;
-            if (this.RemuxFile(this.txtInputFile.Text, this.txtOutputFile.Text, out str))
+            string message;
+            if (this.RemuxFile(this.txtInputFile.Text, this.txtOutputFile.Text, out message))
             {
                 MessageBox.Show("纠正时间码完成！");
             }
             else
             {
-                MessageBox.Show("纠正时间码失败：" + str);
+                MessageBox.Show("纠正时间码失败：" + message);
             }
         }
 
@@ -180,9 +180,9 @@ namespace TsRemux
                 }
                 return true;
             }
-            catch (Exception exception1)
+            catch (Exception exception)
             {
-                message = exception1.Message;
+                message = exception.Message;
             }
             return false;
         }
