@@ -258,9 +258,9 @@ namespace TsRemux
                 MessageBox.Show("添加的文件或者文件路径有系统cmd命令不支持的字符（比如空格、中文字符等），采用简单字母或数字重命名后再进行操作。");
                 return false;
             }
-            // 0x1fa4 is 8100 characters. This keeps the command, plus the "copy/b " prefix and "/C
-            // ", under cmd.exe's 8191-character command-line limit.
-            if (command.Length > 0x1fa4)
+            // This keeps the command, plus the "copy/b " prefix and "/C ", under cmd.exe's
+            // 8191-character command-line limit.
+            if (command.Length > 8100)
             {
                 MessageBox.Show("添加的文件过多。可以将所有文件统一放在一个简短命名的目录里边，然后放到分区根目录下重试。");
                 return false;
